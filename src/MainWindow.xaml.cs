@@ -172,7 +172,7 @@ namespace QuestCastingTool
                 }
                 
                 // 检查更新
-                await _settingsPage.CheckForUpdates(silent: false, checkPreRelease: true);
+                await _settingsPage.CheckForUpdates(silent: false, showNoUpdateMessage: false);
             }
             catch (Exception)
             {

@@ -56,7 +56,7 @@ namespace QuestCastingTool.Controls
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
             // 监听主题变化
-            ThemeManager.Current.ActualApplicationThemeChanged += OnThemeChanged;
+            ModernWpf.ThemeManager.Current.ActualApplicationThemeChanged += OnThemeChanged;
             UpdateVisual();
         }
 
@@ -64,10 +64,10 @@ namespace QuestCastingTool.Controls
         {
             // Unsubscribing on unload keeps the long-lived ThemeManager from holding this control,
             // and a reload does not subscribe twice.
-            ThemeManager.Current.ActualApplicationThemeChanged -= OnThemeChanged;
+            ModernWpf.ThemeManager.Current.ActualApplicationThemeChanged -= OnThemeChanged;
         }
 
-        private void OnThemeChanged(ThemeManager sender, object args)
+        private void OnThemeChanged(ModernWpf.ThemeManager sender, object args)
         {
             UpdateVisual();
         }
@@ -130,7 +130,7 @@ namespace QuestCastingTool.Controls
                 bitmap.Freeze();
 
                 // The theme is read on every call; OnThemeChanged redraws when it switches.
-                bool isDarkTheme = ThemeManager.Current.ActualApplicationTheme == ApplicationTheme.Dark;
+                bool isDarkTheme = ModernWpf.ThemeManager.Current.ActualApplicationTheme == ApplicationTheme.Dark;
 
                 // ForceWhite overrides the theme. Both branches use the bitmap's alpha as an
                 // opacity mask over a solid fill, so only the shape is kept.

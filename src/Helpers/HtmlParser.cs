@@ -51,7 +51,7 @@ namespace QuestCastingTool.Helpers
                         
                         // 提取缩略图
                         var imgNode = item.SelectSingleNode(".//img[@data-src]") ?? item.SelectSingleNode(".//img[@src]");
-                        var thumbnailUrl = imgNode?.GetAttributeValue("data-src", "") ?? 
+                        var thumbnailUrl = imgNode?.GetAttributeValue("data-src", (string)null) ?? 
                                           imgNode?.GetAttributeValue("src", "") ?? "";
                         
                         // 提取标签

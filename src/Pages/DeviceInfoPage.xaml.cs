@@ -102,9 +102,9 @@ namespace QuestCastingTool.Pages
             var questInfo = GetQuestDeviceInfo(device.Model);
             if (questInfo.IsQuestDevice)
             {
-                // The title uses the rounded total, so 119.7 GB shows as "120GB". The storage row
+                // The title uses the whole-GB total. The storage row
                 // shows one decimal instead.
-                int storageGB = (int)Math.Round(device.StorageTotalGB);
+                int storageGB = device.StorageTotalGB;
                 DeviceTitle.Text = $"{questInfo.DisplayName} {storageGB}GB";
                 DeviceImageCard.Visibility = Visibility.Visible;
                 try

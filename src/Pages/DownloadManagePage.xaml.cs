@@ -260,7 +260,7 @@ namespace QuestCastingTool.Pages
                 UpdateEmptyState();
 
                 // 安装逻辑：自动安装改为后台静默执行
-                if (task.Status == DownloadStatus.Completed && task.InstallStatus == InstallStatus.NotInstalled)
+                if (task.Status == DownloadStatus.Completed && task.InstallStatus == InstallStatus.None)
                 {
                     var ext = Path.GetExtension(task.FileName).ToLower();
                     if (ext == ".apk" || ext == ".zip")

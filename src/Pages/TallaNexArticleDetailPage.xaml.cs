@@ -11,7 +11,6 @@ using ModernWpf.Controls;
 using QuestCastingTool.Controls;
 using QuestCastingTool.TallaNex;
 using QuestCastingTool.Windows;
-using QuestCastingTool.Utilities;
 using Newtonsoft.Json;
 using System.Linq;
 

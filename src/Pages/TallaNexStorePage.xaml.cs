@@ -3,7 +3,6 @@ using ModernWpf.Controls;
 using Page = System.Windows.Controls.Page;
 using RadioButton = System.Windows.Controls.RadioButton;
 using QuestCastingTool.Converters;
-using QuestCastingTool.Models;
 using Grid = System.Windows.Controls.Grid;
 using StackPanel = System.Windows.Controls.StackPanel;
 using QuestCastingTool.TallaNex;
@@ -134,7 +133,7 @@ namespace QuestCastingTool.Pages
             }
 
             // 订阅主题变化事件
-            ThemeManager.Current.ActualApplicationThemeChanged += OnThemeChanged;
+            ModernWpf.ThemeManager.Current.ActualApplicationThemeChanged += OnThemeChanged;
         }
 
         private void TallaNexStorePage_Unloaded(object sender, RoutedEventArgs e)
@@ -154,14 +153,14 @@ namespace QuestCastingTool.Pages
             _hasState = true;
 
             // 取消订阅
-            ThemeManager.Current.ActualApplicationThemeChanged -= OnThemeChanged;
+            ModernWpf.ThemeManager.Current.ActualApplicationThemeChanged -= OnThemeChanged;
             UserStateManager.UserStateChanged -= OnUserStateChanged;
         }
 
         /// <summary>
         /// 主题变化时刷新文章列表
         /// </summary>
-        private void OnThemeChanged(ThemeManager sender, object args)
+        private void OnThemeChanged(ModernWpf.ThemeManager sender, object args)
         {
             // 延迟刷新以确保资源已更新
             Dispatcher.InvokeAsync(() => UpdateArticlesView(), System.Windows.Threading.DispatcherPriority.Background);
@@ -342,13 +341,13 @@ namespace QuestCastingTool.Pages
                     // 调用获取文章列表 API（支持搜索和筛选）
                     result = await TallaNexApiClient.GetArticles(
                         page: _currentPage,
-                        sort: _currentSort,
-                        search: string.IsNullOrWhiteSpace(_searchQuery) ? null : _searchQuery,
-                        downloadTag: _selectedTags.ElementAtOrDefault(0),
-                        experienceTag: _selectedTags.ElementAtOrDefault(1),
-                        typeTag: _selectedTags.ElementAtOrDefault(2),
-                        modeTag: _selectedTags.ElementAtOrDefault(3),
-                        languageTag: _selectedTags.ElementAtOrDefault(4)
+                        sortOrder: _currentSort,
+                        searchKeyword: string.IsNullOrWhiteSpace(_searchQuery) ? null : _searchQuery,
+                        downloadTags: _selectedTags.ElementAtOrDefault(0),
+                        experienceTags: _selectedTags.ElementAtOrDefault(1),
+                        typeTags: _selectedTags.ElementAtOrDefault(2),
+                        modeTags: _selectedTags.ElementAtOrDefault(3),
+                        languageTags: _selectedTags.ElementAtOrDefault(4)
                     );
                 }
 
@@ -1280,7 +1279,7 @@ namespace QuestCastingTool.Pages
             ratingGroup.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
             ratingGroup.SetBinding(FrameworkElement.VisibilityProperty, new Binding("DisplayRating")
             {
-                Converter = new StringToVisibilityConverter()
+                Converter = new EmptyStringToVisibilityConverter()
             });  // 关键：只有当DisplayRating不为空时才显示  
 
             // VRDB图标

@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 using System.Text.Json;
 using Newtonsoft.Json;
 using QuestCastingTool.Utils;
-using QuestCastingTool.Models.VRDB;
+using QuestCastingTool.Helpers;
 using HtmlAgilityPack;
 
 namespace QuestCastingTool.TallaNex
@@ -846,7 +846,7 @@ namespace QuestCastingTool.TallaNex
                 
                 if (reviewsResponse != null)
                 {
-                    System.Diagnostics.Debug.WriteLine($"[DEBUG] 成功获取 {reviewsResponse.Reviews?.Count ?? 0} 条评论，总计 {reviewsResponse.TotalReviews} 条");
+                    System.Diagnostics.Debug.WriteLine($"[DEBUG] 成功获取 {reviewsResponse.Reviews?.Count ?? 0} 条评论，总计 {reviewsResponse.Total} 条");
                 }
                 else
                 {

@@ -70,6 +70,9 @@ namespace QuestCastingTool.TallaNex
     {
         [JsonProperty("pages")]
         public int Pages { get; set; }
+
+        [JsonProperty("count")]
+        public int Count { get; set; }
         
         /// <summary>
         /// Data arrives as one string rather than a list of items, and Pages carries the page count

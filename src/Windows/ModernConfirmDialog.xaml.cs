@@ -1,5 +1,4 @@
 using ModernWpf.Controls;
-using ModernWpf.Media.Animation;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

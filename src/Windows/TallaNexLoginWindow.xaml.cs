@@ -20,7 +20,7 @@ namespace QuestCastingTool.Windows
         private bool _isUpdatingPassword = false;
 
         public bool LoginSuccessful { get; private set; } = false;
-        public LoginResponse? LoginData { get; private set; }
+        public TallaNex.LoginResponse? LoginData { get; private set; }
 
         public TallaNexLoginWindow()
         {
