@@ -534,6 +534,24 @@ namespace QuestCastingTool.Pages
         }
 
         /// <summary>
+        /// 新建下载按钮点击
+        /// </summary>
+        private void NewDownloadButton_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new NewDownloadDialog
+            {
+                Owner = Window.GetWindow(this)
+            };
+
+            if (dialog.ShowDialog() == true)
+            {
+                // 指定了文件名时保存到下载目录下的该文件名
+                string savePath = dialog.FileName != null ? Path.Combine(_downloadPath, dialog.FileName) : null;
+                _downloadManager.AddTask(dialog.DownloadUrl, savePath, dialog.Title ?? dialog.FileName, dialog.ThumbnailUrl);
+            }
+        }
+
+        /// <summary>
         /// 暂停/继续按钮点击
         /// </summary>
         private async void PauseResumeButton_Click(object sender, RoutedEventArgs e)
