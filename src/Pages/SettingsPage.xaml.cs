@@ -193,7 +193,7 @@ namespace QuestCastingTool.Pages
                 using var httpClient = new HttpClient();
                 httpClient.Timeout = TimeSpan.FromSeconds(10);
 
-                var response = await httpClient.GetStringAsync(UpdateCheckUrl);
+                var response = await httpClient.GetStringAsync(_userStateManager.GetSetting("UpdateCheckUrl") ?? UpdateCheckUrl);
                 var json = JObject.Parse(response);
                 var update = json["update"];
 
