@@ -109,6 +109,7 @@ namespace QuestCastingTool.Pages
                 string selectedPath = dialog.SelectedPath;
                 DownloadPathTextBox.Text = selectedPath;
                 _userStateManager.SaveSetting(DownloadPathKey, selectedPath);
+                _downloadManager.SetDownloadPath(selectedPath);
 
                 // 确保目录存在
                 try
