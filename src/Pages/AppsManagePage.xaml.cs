@@ -11,6 +11,7 @@ using System.Windows.Media.Imaging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
+using QuestCastingTool.Utils;
 using QuestCastingTool.Windows;
 
 namespace QuestCastingTool.Pages
@@ -297,7 +298,7 @@ namespace QuestCastingTool.Pages
 
             string packageName = item.App.PackageName;
             string folderName = string.Concat((item.Name + dialog.Suffix).Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
-            string backupDir = Path.Combine(GetDownloadPath(), "Backup", folderName);
+            string backupDir = Path.Combine(NativeDownloadManager.Instance.DownloadPath, "Backup", folderName);
             var summary = new StringBuilder();
 
             try
@@ -360,14 +361,6 @@ namespace QuestCastingTool.Pages
             {
                 return $"⚠ 未找到{label}文件夹（{remotePath}）";
             }
-        }
-
-        private static string GetDownloadPath()
-        {
-            string savedPath = UserStateManager.Instance.GetSetting("DownloadPath");
-            return string.IsNullOrEmpty(savedPath)
-                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "QuestCastingTool")
-                : savedPath;
         }
 
         #endregion

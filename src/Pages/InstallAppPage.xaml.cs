@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Ookii.Dialogs.Wpf;
+using QuestCastingTool.Utils;
 using QuestCastingTool.Windows;
 
 namespace QuestCastingTool.Pages
@@ -254,7 +255,7 @@ namespace QuestCastingTool.Pages
         /// </summary>
         private async Task<string> InstallZip(InstallTask task)
         {
-            string extractDir = Path.Combine(GetDownloadPath(), "InstallTemp", Path.GetFileNameWithoutExtension(task.Path) + "_" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            string extractDir = Path.Combine(NativeDownloadManager.Instance.DownloadPath, "InstallTemp", Path.GetFileNameWithoutExtension(task.Path) + "_" + Guid.NewGuid().ToString("N").Substring(0, 8));
             try
             {
                 task.StatusText = "正在解压ZIP...";
@@ -312,14 +313,6 @@ namespace QuestCastingTool.Pages
             }
 
             return anySuccess ? null : lastError;
-        }
-
-        private static string GetDownloadPath()
-        {
-            string savedPath = UserStateManager.Instance.GetSetting("DownloadPath");
-            return string.IsNullOrEmpty(savedPath)
-                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "QuestCastingTool")
-                : savedPath;
         }
 
         #endregion

@@ -43,7 +43,7 @@ namespace QuestCastingTool.Utils
         /// <summary>
         /// 下载目录：SetDownloadPath 设置的目录，否则为 DownloadPath 设置，再否则为默认目录
         /// </summary>
-        private string DownloadPath
+        public string DownloadPath
         {
             get
             {
