@@ -122,8 +122,7 @@ public static class Program
                 result.Out.Append($"restarting in TCP mode port: {rest.FirstOrDefault() ?? "5555"}\n");
                 return result;
             case "reboot":
-                state.Running.RemoveAll(p => p.User.StartsWith("u0_") && !p.Name.StartsWith("com.oculus"));
-                return result;
+                return Shell.Run(device, "reboot");
             case "push":
                 return Files.Push(device, rest);
             case "pull":
