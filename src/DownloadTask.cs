@@ -43,6 +43,8 @@ namespace QuestCastingTool
         public DownloadStatus Status { get; set; }
         public InstallStatus InstallStatus { get; set; } = InstallStatus.None;
         public string InstallMessage { get; set; } = "";
+
+        public DownloadTaskInfo Copy() => (DownloadTaskInfo)MemberwiseClone();
     }
 
     /// <summary>

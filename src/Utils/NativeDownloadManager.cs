@@ -14,6 +14,8 @@ namespace QuestCastingTool.Utils
     /// <summary>
     /// 原生下载管理器：用 HttpClient 下载文件，支持暂停、断点续传和删除。
     /// 任务只保存在内存中，程序运行期间有效。事件可能在后台线程触发。
+    /// 下载进行中的更新事件传出任务当时的副本，结束下载的更新（完成、出错、暂停）传出任务本身，
+    /// 因此只有最后一次更新显示已完成。
     /// </summary>
     public class NativeDownloadManager
     {
@@ -231,7 +233,7 @@ namespace QuestCastingTool.Utils
             {
                 task.Status = DownloadStatus.Downloading;
                 task.InstallMessage = "";
-                NotifyTaskUpdate(task);
+                NotifyTaskUpdate(task.Copy());
 
                 long existing = resume && !string.IsNullOrEmpty(task.FilePath) && File.Exists(task.FilePath)
                     ? new FileInfo(task.FilePath).Length
@@ -297,7 +299,7 @@ namespace QuestCastingTool.Utils
                             task.Progress = task.TotalSize > 0 ? Math.Min(100, task.DownloadedSize * 100.0 / task.TotalSize) : 0;
                             lastReport = clock.Elapsed;
                             lastBytes = task.DownloadedSize;
-                            NotifyTaskUpdate(task);
+                            NotifyTaskUpdate(task.Copy());
                         }
                     }
                 }

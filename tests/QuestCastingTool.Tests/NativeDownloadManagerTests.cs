@@ -48,8 +48,9 @@ namespace QuestCastingTool.Tests
             });
             var added = new ConcurrentBag<string>();
             var completed = new ConcurrentBag<string>();
+            var updates = new ConcurrentBag<DownloadTaskInfo>();
             EventHandler<DownloadTaskInfo> onAdded = (s, t) => added.Add(t.Id);
-            EventHandler<DownloadTaskInfo> onUpdated = (s, t) => { if (t.Status == DownloadStatus.Completed) completed.Add(t.Id); };
+            EventHandler<DownloadTaskInfo> onUpdated = (s, t) => { updates.Add(t); if (t.Status == DownloadStatus.Completed) completed.Add(t.Id); };
             _manager.TaskAdded += onAdded;
             _manager.TaskUpdated += onUpdated;
             try
@@ -67,6 +68,8 @@ namespace QuestCastingTool.Tests
                 Assert.Equal("游戏.zip", unnamed.Title);
                 Assert.Equal(content, File.ReadAllBytes(unnamed.FilePath));
                 Assert.Contains(named.Id, added);
+                // Only the update that ends the download shows Completed, so the page installs once
+                Assert.Same(named, Assert.Single(updates, t => t.Id == named.Id && t.Status == DownloadStatus.Completed));
                 Assert.Equal(new[] { named.Id, unnamed.Id }, _manager.GetAllTasks().Select(t => t.Id).Where(id => id == named.Id || id == unnamed.Id));
             }
             finally
