@@ -319,7 +319,14 @@ namespace QuestCastingTool.Pages
                     else
                     {
                         string localApk = Path.Combine(backupDir, $"{packageName}.apk");
-                        await _adbHelper.ExecuteAdbCommandPublic($"pull \"{apkPath}\" \"{localApk}\"");
+                        try
+                        {
+                            await _adbHelper.ExecuteAdbCommandPublic($"pull \"{apkPath}\" \"{localApk}\"");
+                        }
+                        catch (AdbCommandException)
+                        {
+                            // 与 OBB、数据相同：拉取失败只记录，不中断备份
+                        }
                         summary.AppendLine(File.Exists(localApk) ? "✅ APK 已备份" : "❌ APK 备份失败");
                     }
                 }

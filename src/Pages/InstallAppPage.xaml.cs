@@ -179,6 +179,8 @@ namespace QuestCastingTool.Pages
             {
                 foreach (var task in pending)
                 {
+                    // 安装期间被移除的任务跳过，不计数
+                    if (!_tasks.Contains(task)) continue;
                     task.Status = AppInstallStatus.Processing;
                     string error;
                     try
@@ -236,7 +238,16 @@ namespace QuestCastingTool.Pages
         private async Task<string> InstallApk(InstallTask task, string apkPath)
         {
             task.StatusText = $"正在安装 {Path.GetFileName(apkPath)}...";
-            var res = await _adbHelper.ExecuteAdbCommandPublic($"install -g -r \"{apkPath}\"");
+            string res;
+            try
+            {
+                res = await _adbHelper.ExecuteAdbCommandPublic($"install -g -r \"{apkPath}\"");
+            }
+            catch (Exception ex)
+            {
+                // adb 把安装失败写到 stderr 并返回 1：作为该 APK 的结果，任务继续
+                return ex.Message;
+            }
 
             if (res.Contains("Success", StringComparison.OrdinalIgnoreCase))
                 return null;

@@ -14,15 +14,15 @@ public static class Packages
         result.Out.Append("Performing Streamed Install\n");
         var info = Device.ReadApk(apk);
         if (info == null)
-            return Failure(result, "INSTALL_FAILED_INVALID_APK");
+            return Failure(result, apk, "INSTALL_FAILED_INVALID_APK");
 
         var (package, label, versionName, versionCode, vr) = info.Value;
         var state = device.State;
         var existing = state.Packages.FirstOrDefault(p => p.PackageName == package);
         if (existing != null && !args.Contains("-r"))
-            return Failure(result, "INSTALL_FAILED_ALREADY_EXISTS");
+            return Failure(result, apk, "INSTALL_FAILED_ALREADY_EXISTS");
         if (existing != null && existing.VersionCode > versionCode && !args.Contains("-d"))
-            return Failure(result, "INSTALL_FAILED_VERSION_DOWNGRADE");
+            return Failure(result, apk, "INSTALL_FAILED_VERSION_DOWNGRADE");
 
         var stored = device.MapPath(device.ApkPath(package));
         Directory.CreateDirectory(Path.GetDirectoryName(stored));
@@ -45,12 +45,8 @@ public static class Packages
         return result;
     }
 
-    private static Result Failure(Result result, string code)
-    {
-        result.Out.Append($"adb: failed to install: Failure [{code}]\n");
-        result.Code = 1;
-        return result;
-    }
+    private static Result Failure(Result result, string apk, string code) =>
+        result.Fail($"adb: failed to install {apk}: Failure [{code}]");
 
     public static Result Uninstall(Device device, string package)
     {
@@ -93,7 +89,7 @@ public static class Packages
                 return result;
             case "path":
                 if (app != null)
-                    result.Out.Append("package:").Append(device.ApkPath(package)).Append('\n');
+                    result.Out.Append("package:").Append(device.ApkPath(package, app.System)).Append('\n');
                 else
                     result.Code = 1;
                 return result;

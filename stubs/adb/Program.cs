@@ -68,9 +68,9 @@ public static class Program
         var command = args[0];
         var rest = args.Skip(1).ToList();
         var attached = new List<string>();
-        if (state.Plugged)
+        if (state.Plugged && !state.PoweredOff)
             attached.Add(state.Serial);
-        if (state.WirelessConnected)
+        if (state.WirelessConnected && !state.PoweredOff)
             attached.Add(state.WirelessSerial);
 
         switch (command)
