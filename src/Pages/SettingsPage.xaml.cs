@@ -33,6 +33,7 @@ namespace QuestCastingTool.Pages
         private string _pendingUpdateFilePath; // 待安装的更新文件路径
 
         private DispatcherTimer _messageTimer;
+        private bool _isLoadingSettings; // LoadSettings 设置复选框时，变更处理不保存也不提示
 
         public SettingsPage(UserStateManager userStateManager)
         {
@@ -53,7 +54,9 @@ namespace QuestCastingTool.Pages
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
+            _isLoadingSettings = true;
             LoadSettings();
+            _isLoadingSettings = false;
         }
 
         private void LoadSettings()
@@ -134,7 +137,7 @@ namespace QuestCastingTool.Pages
 
         private void CloseToTrayChanged(object sender, RoutedEventArgs e)
         {
-            if (!IsLoaded || _userStateManager == null)
+            if (!IsLoaded || _isLoadingSettings || _userStateManager == null)
                 return;
 
             bool isChecked = CloseToTrayCheckBox.IsChecked == true;
@@ -149,7 +152,7 @@ namespace QuestCastingTool.Pages
 
         private void AutoInstallChanged(object sender, RoutedEventArgs e)
         {
-            if (!IsLoaded || _userStateManager == null)
+            if (!IsLoaded || _isLoadingSettings || _userStateManager == null)
                 return;
 
             bool isChecked = AutoInstallCheckBox.IsChecked == true;

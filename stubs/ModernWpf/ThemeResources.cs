@@ -1,7 +1,12 @@
 // Stand-in for ModernWpfUI's ThemeResources dictionary (the package is not served here): the theme
-// brushes the program looks up, in a light and a dark set, switched with ThemeManager's theme.
+// brushes the program looks up, in a light and a dark set, switched with ThemeManager's theme, and
+// the few styles that give plain windows, the pages in a Frame and their RadioButtons and CheckBoxes
+// the theme's text brush.
+using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Navigation;
 
 namespace ModernWpf
 {
@@ -9,10 +14,55 @@ namespace ModernWpf
     {
         private static readonly Color DefaultAccent = Color.FromRgb(0x00, 0x78, 0xD7);
 
+        private const string TextBrushKey = "SystemControlForegroundBaseHighBrush";
+        private static readonly System.Type[] ToggleTypes = { typeof(RadioButton), typeof(CheckBox) };
+
         public ThemeResources()
         {
             Apply();
             ThemeManager.Current.Changed += Apply;
+
+            // WPF's built-in styles give these the system's colours; a plain Window and its RadioButtons and CheckBoxes take the theme's
+            var windowStyle = WithText(new Style(typeof(Window)));
+            windowStyle.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("SystemControlBackgroundAltHighBrush")));
+            foreach (var type in ToggleTypes)
+                windowStyle.Resources[type] = WithText(new Style(type));
+            this[typeof(Window)] = windowStyle;
+
+            // A Frame passes no inherited value to its pages, so each page it shows is given the text brush
+            var frameStyle = new Style(typeof(Frame));
+            frameStyle.Setters.Add(new EventSetter(FrameworkElement.LoadedEvent, new RoutedEventHandler(OnFrameLoaded)));
+            this[typeof(Frame)] = frameStyle;
+        }
+
+        private static Style WithText(Style style)
+        {
+            style.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension(TextBrushKey)));
+            return style;
+        }
+
+        private static void OnFrameLoaded(object sender, RoutedEventArgs e)
+        {
+            var frame = (Frame)sender;
+            frame.Navigated -= OnNavigated;
+            frame.Navigated += OnNavigated;
+            UseThemeText(frame.Content as Page);
+        }
+
+        private static void OnNavigated(object sender, NavigationEventArgs e) => UseThemeText(e.Content as Page);
+
+        private static void UseThemeText(Page page)
+        {
+            if (page == null || page.ReadLocalValue(Page.ForegroundProperty) != DependencyProperty.UnsetValue)
+                return;
+            page.SetResourceReference(Page.ForegroundProperty, TextBrushKey);
+            // The page's own RadioButton or CheckBox style, if any, stays the base of the one given here
+            foreach (var type in ToggleTypes)
+            {
+                var own = page.Resources[type] as Style;
+                if (own == null || !own.Setters.OfType<Setter>().Any(s => s.Property == Control.ForegroundProperty))
+                    page.Resources[type] = WithText(new Style(type, own));
+            }
         }
 
         private void Apply()
