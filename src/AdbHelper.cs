@@ -277,17 +277,22 @@ namespace QuestCastingTool
                     using var process = new Process { StartInfo = startInfo };
                     process.Start();
                     
-                    var output = process.StandardOutput.ReadToEnd();
-                    var error = process.StandardError.ReadToEnd();
+                    // Both streams are read in the background, so a command that never ends
+                    // still reaches the timeout below.
+                    var outputTask = process.StandardOutput.ReadToEndAsync();
+                    var errorTask = process.StandardError.ReadToEndAsync();
                     
-                    // 添加 10 秒超时
-                    if (!process.WaitForExit(10000))
+                    // 添加 10 秒超时（安装和传输文件的耗时随文件大小增长，不限时）
+                    bool isTransfer = Regex.IsMatch(arguments, @"^(-s \S+ )?(install|push|pull) ");
+                    if (!process.WaitForExit(isTransfer ? System.Threading.Timeout.Infinite : 10000))
                     {
                         // Kill may fail if the process has already exited. That failure is ignored
                         // so the TimeoutException is still thrown.
                         try { process.Kill(); } catch { }
                         throw new TimeoutException($"ADB command timed out: {arguments}");
                     }
+                    var output = outputTask.Result;
+                    var error = errorTask.Result;
 
                     // An error is raised only when stderr has text and the exit code is nonzero.
                     // Stderr text with exit code 0 is ignored, and a nonzero exit with empty

@@ -98,8 +98,11 @@ namespace QuestCastingTool.Pages
         {
             var hideAnim = (System.Windows.Media.Animation.Storyboard)FindResource("HideMessageAnimation");
             // The card is collapsed after fading out because a transparent element above
-            // everything would still catch clicks.
-            hideAnim.Completed += (s, e) => MessageCard.Visibility = Visibility.Collapsed;
+            // everything would still catch clicks. The storyboard is shared, so the handler
+            // removes itself and handlers do not pile up.
+            EventHandler onHidden = null;
+            onHidden = (s, e) => { hideAnim.Completed -= onHidden; MessageCard.Visibility = Visibility.Collapsed; };
+            hideAnim.Completed += onHidden;
             hideAnim.Begin(this.MessageCard);
         }
 
@@ -151,10 +154,10 @@ namespace QuestCastingTool.Pages
             var parts = resolution.Split('×');
             if (parts.Length == 2 && int.TryParse(parts[0], out int width) && int.TryParse(parts[1], out int height))
             {
-                // Width and height are separate setprops. Each runs through ExecuteAdbCommand, so
-                // a failure on one does not stop the other.
-                await ExecuteAdbCommand($"shell setprop debug.oculus.textureWidth {width}");
-                await ExecuteAdbCommand($"shell setprop debug.oculus.textureHeight {height}");
+                // Width and height are separate setprops. A failure on the first stops before the
+                // second and before the success line.
+                if (!await ExecuteAdbCommand($"shell setprop debug.oculus.textureWidth {width}")) return;
+                if (!await ExecuteAdbCommand($"shell setprop debug.oculus.textureHeight {height}")) return;
                 AppendOutput($"✅ 纹理分辨率已设置: {valueStr} ({resolution}) - 宽:{width} 高:{height}\n\n");
                 ShowMessage($"纹理分辨率: {resolution}");
             }
@@ -183,7 +186,7 @@ namespace QuestCastingTool.Pages
                 "Extreme" => "5",
                 _ => "3"
             };
-            await ExecuteAdbCommand($"shell setprop debug.oculus.cpuLevel {level_val}");
+            if (!await ExecuteAdbCommand($"shell setprop debug.oculus.cpuLevel {level_val}")) return;
             AppendOutput($"✅ CPU级别已设置: {rb.Content}\n\n");
             ShowMessage($"CPU级别: {rb.Content}");
         }
@@ -206,7 +209,7 @@ namespace QuestCastingTool.Pages
                 "Extreme" => "5",
                 _ => "3"
             };
-            await ExecuteAdbCommand($"shell setprop debug.oculus.gpuLevel {level_val}");
+            if (!await ExecuteAdbCommand($"shell setprop debug.oculus.gpuLevel {level_val}")) return;
             AppendOutput($"✅ GPU级别已设置: {rb.Content}\n\n");
             ShowMessage($"GPU级别: {rb.Content}");
         }
@@ -227,7 +230,7 @@ namespace QuestCastingTool.Pages
                 "High" => "3",
                 _ => "-1"
             };
-            await ExecuteAdbCommand($"shell setprop debug.oculus.foveation.level {level_val}");
+            if (!await ExecuteAdbCommand($"shell setprop debug.oculus.foveation.level {level_val}")) return;
             AppendOutput($"✅ FFR级别已设置: {rb.Content}\n\n");
             ShowMessage($"FFR级别: {rb.Content}");
         }
@@ -241,11 +244,11 @@ namespace QuestCastingTool.Pages
             // Numeric tags are passed through as the rate in Hz, for example "90" becomes 90.
             if (rate == "Adaptive")
             {
-                await ExecuteAdbCommand("shell setprop debug.oculus.refreshRate -1");
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.refreshRate -1")) return;
             }
             else
             {
-                await ExecuteAdbCommand($"shell setprop debug.oculus.refreshRate {rate}");
+                if (!await ExecuteAdbCommand($"shell setprop debug.oculus.refreshRate {rate}")) return;
             }
             AppendOutput($"✅ 刷新率已设置: {rb.Content}\n\n");
             ShowMessage($"刷新率: {rb.Content}");
@@ -264,7 +267,7 @@ namespace QuestCastingTool.Pages
                 "Off" => "0",
                 _ => "-1"
             };
-            await ExecuteAdbCommand($"shell setprop debug.oculus.appSW {state_val}");
+            if (!await ExecuteAdbCommand($"shell setprop debug.oculus.appSW {state_val}")) return;
             AppendOutput($"✅ 插帧(AppSW)已设置: {rb.Content}\n\n");
             ShowMessage($"插帧: {rb.Content}");
         }
@@ -282,7 +285,7 @@ namespace QuestCastingTool.Pages
                 "Off" => "0",
                 _ => "-1"
             };
-            await ExecuteAdbCommand($"shell setprop debug.oculus.dynamicRes {state_val}");
+            if (!await ExecuteAdbCommand($"shell setprop debug.oculus.dynamicRes {state_val}")) return;
             AppendOutput($"✅ 动态分辨率(DRS)已设置: {rb.Content}\n\n");
             ShowMessage($"动态分辨率: {rb.Content}");
         }
@@ -297,8 +300,8 @@ namespace QuestCastingTool.Pages
             // switch below.
             if (value == "Default")
             {
-                await ExecuteAdbCommand("shell setprop debug.oculus.capture.width 0");
-                await ExecuteAdbCommand("shell setprop debug.oculus.capture.height 0");
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.capture.width 0")) return;
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.capture.height 0")) return;
             }
             else
             {
@@ -310,8 +313,8 @@ namespace QuestCastingTool.Pages
                     "2160" => (3840, 2160),
                     _ => (0, 0)
                 };
-                await ExecuteAdbCommand($"shell setprop debug.oculus.capture.width {width}");
-                await ExecuteAdbCommand($"shell setprop debug.oculus.capture.height {height}");
+                if (!await ExecuteAdbCommand($"shell setprop debug.oculus.capture.width {width}")) return;
+                if (!await ExecuteAdbCommand($"shell setprop debug.oculus.capture.height {height}")) return;
             }
             AppendOutput($"✅ 录制分辨率已设置: {rb.Content}\n\n");
             ShowMessage($"录制分辨率: {rb.Content}");
@@ -325,11 +328,11 @@ namespace QuestCastingTool.Pages
 
             if (value == "Default")
             {
-                await ExecuteAdbCommand("shell setprop debug.oculus.capture.fps 0");
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.capture.fps 0")) return;
             }
             else
             {
-                await ExecuteAdbCommand($"shell setprop debug.oculus.capture.fps {value}");
+                if (!await ExecuteAdbCommand($"shell setprop debug.oculus.capture.fps {value}")) return;
             }
             AppendOutput($"✅ 录制帧率已设置: {rb.Content}\n\n");
             ShowMessage($"录制帧率: {rb.Content}");
@@ -343,14 +346,14 @@ namespace QuestCastingTool.Pages
 
             if (value == "Default")
             {
-                await ExecuteAdbCommand("shell setprop debug.oculus.capture.bitrate 0");
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.capture.bitrate 0")) return;
             }
             else
             {
                 // Tags are in Mbps and the property takes bits per second, so "20" becomes
                 // 20000000.
                 var bitrate = int.Parse(value) * 1000000;
-                await ExecuteAdbCommand($"shell setprop debug.oculus.capture.bitrate {bitrate}");
+                if (!await ExecuteAdbCommand($"shell setprop debug.oculus.capture.bitrate {bitrate}")) return;
             }
             AppendOutput($"✅ 录制码率已设置: {rb.Content}\n\n");
             ShowMessage($"录制码率: {rb.Content}");
@@ -370,7 +373,7 @@ namespace QuestCastingTool.Pages
                 "3D" => "3",
                 _ => "0"
             };
-            await ExecuteAdbCommand($"shell setprop debug.oculus.capture.eye {eyeValue}");
+            if (!await ExecuteAdbCommand($"shell setprop debug.oculus.capture.eye {eyeValue}")) return;
             AppendOutput($"✅ 录制画面内容已设置: {rb.Content}\n\n");
             ShowMessage($"录制画面: {rb.Content}");
         }
@@ -383,8 +386,8 @@ namespace QuestCastingTool.Pages
 
             if (value == "Default")
             {
-                await ExecuteAdbCommand("shell setprop debug.oculus.screencast.width 0");
-                await ExecuteAdbCommand("shell setprop debug.oculus.screencast.height 0");
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.screencast.width 0")) return;
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.screencast.height 0")) return;
             }
             else
             {
@@ -396,8 +399,8 @@ namespace QuestCastingTool.Pages
                     "2160" => (3840, 2160),
                     _ => (0, 0)
                 };
-                await ExecuteAdbCommand($"shell setprop debug.oculus.screencast.width {width}");
-                await ExecuteAdbCommand($"shell setprop debug.oculus.screencast.height {height}");
+                if (!await ExecuteAdbCommand($"shell setprop debug.oculus.screencast.width {width}")) return;
+                if (!await ExecuteAdbCommand($"shell setprop debug.oculus.screencast.height {height}")) return;
             }
             AppendOutput($"✅ 投屏分辨率已设置: {rb.Content}\n\n");
             ShowMessage($"投屏分辨率: {rb.Content}");
@@ -411,12 +414,12 @@ namespace QuestCastingTool.Pages
 
             if (value == "Default")
             {
-                await ExecuteAdbCommand("shell setprop debug.oculus.screencast.bitrate 0");
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.screencast.bitrate 0")) return;
             }
             else
             {
                 var bitrate = int.Parse(value) * 1000000;
-                await ExecuteAdbCommand($"shell setprop debug.oculus.screencast.bitrate {bitrate}");
+                if (!await ExecuteAdbCommand($"shell setprop debug.oculus.screencast.bitrate {bitrate}")) return;
             }
             AppendOutput($"✅ 投屏码率已设置: {rb.Content}\n\n");
             ShowMessage($"投屏码率: {rb.Content}");
@@ -430,7 +433,7 @@ namespace QuestCastingTool.Pages
 
             // Only the tag "On" writes 1. Any other tag writes 0.
             var value = state == "On" ? "1" : "0";
-            await ExecuteAdbCommand($"shell setprop debug.oculus.guardian_pause {value}");
+            if (!await ExecuteAdbCommand($"shell setprop debug.oculus.guardian_pause {value}")) return;
             AppendOutput($"✅ 守护边界已设置: {rb.Content}\n\n");
             ShowMessage($"守护边界: {rb.Content}");
         }
@@ -444,13 +447,13 @@ namespace QuestCastingTool.Pages
             // Only "Enable" re-enables the package. Every other tag runs disable-user.
             if (state == "Enable")
             {
-                await ExecuteAdbCommand("shell pm enable com.android.vending");
+                if (!await ExecuteAdbCommand("shell pm enable com.android.vending")) return;
                 AppendOutput("✅ 系统更新已启用\n\n");
                 ShowMessage("系统更新已启用");
             }
             else
             {
-                await ExecuteAdbCommand("shell pm disable-user com.android.vending");
+                if (!await ExecuteAdbCommand("shell pm disable-user com.android.vending")) return;
                 AppendOutput("✅ 系统更新已禁用\n\n");
                 ShowMessage("系统更新已禁用");
             }
@@ -458,7 +461,7 @@ namespace QuestCastingTool.Pages
 
         private async void ScreenOff_Click(object sender, RoutedEventArgs e)
         {
-            await ExecuteAdbCommand("shell input keyevent KEYCODE_POWER");
+            if (!await ExecuteAdbCommand("shell input keyevent KEYCODE_POWER")) return;
             AppendOutput("✅ 头显息屏命令已执行\n\n");
             ShowMessage("头显已息屏");
         }
@@ -475,8 +478,8 @@ namespace QuestCastingTool.Pages
                 "🏠"))
             {
                 // Force-stop runs before start, so the start launches a fresh process.
-                await ExecuteAdbCommand("shell am force-stop com.oculus.vrshell");
-                await ExecuteAdbCommand("shell am start -n com.oculus.vrshell/.MainActivity");
+                if (!await ExecuteAdbCommand("shell am force-stop com.oculus.vrshell")) return;
+                if (!await ExecuteAdbCommand("shell am start -n com.oculus.vrshell/.MainActivity")) return;
                 AppendOutput("✅ 主控室已重启\n\n");
                 ShowMessage("主控室已重启");
             }
@@ -493,7 +496,7 @@ namespace QuestCastingTool.Pages
                 "🔄"))
             {
                 // This is an adb-level command, not a shell one, so it carries no "shell" prefix.
-                await ExecuteAdbCommand("reboot");
+                if (!await ExecuteAdbCommand("reboot")) return;
                 AppendOutput("✅ 设备重启命令已执行\n\n");
                 ShowMessage("设备正在重启");
             }
@@ -509,7 +512,7 @@ namespace QuestCastingTool.Pages
                 "取消",
                 "⚠️"))
             {
-                await ExecuteAdbCommand("shell reboot -p");
+                if (!await ExecuteAdbCommand("shell reboot -p")) return;
                 AppendOutput("✅ 设备关机命令已执行\n\n");
                 ShowMessage("设备正在关机");
             }
@@ -579,20 +582,26 @@ namespace QuestCastingTool.Pages
         }
 
         /// <summary>
-        /// Sends one command for the setting handlers and writes nothing when no device is
-        /// connected. Exceptions become a single output line instead of propagating, so callers
-        /// always continue to their success messages and next steps.
+        /// Sends one command for the setting handlers. No device, or an exception, becomes a
+        /// single output line instead of propagating, and false, so callers stop before their
+        /// success messages and next steps.
         /// </summary>
-        private async Task ExecuteAdbCommand(string command)
+        private async Task<bool> ExecuteAdbCommand(string command)
         {
             try
             {
-                if (!await _adbHelper.IsDeviceConnected()) return;
+                if (!await _adbHelper.IsDeviceConnected())
+                {
+                    AppendOutput("❌ 错误: 设备未连接\n\n");
+                    return false;
+                }
                 await _adbHelper.ExecuteAdbCommandPublic(command);
+                return true;
             }
             catch (Exception ex)
             {
                 AppendOutput($"❌ 命令执行失败: {ex.Message}\n");
+                return false;
             }
         }
 
@@ -644,30 +653,30 @@ namespace QuestCastingTool.Pages
 
                 // These values repeat what the handlers send for 1.0, Adaptive and Default.
                 // Guardian and system update settings are not touched.
-                await ExecuteAdbCommand("shell setprop debug.oculus.textureWidth 1760");
-                await ExecuteAdbCommand("shell setprop debug.oculus.textureHeight 1680");
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.textureWidth 1760")) return;
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.textureHeight 1680")) return;
 
-                await ExecuteAdbCommand("shell setprop debug.oculus.cpuLevel -1");
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.cpuLevel -1")) return;
 
-                await ExecuteAdbCommand("shell setprop debug.oculus.gpuLevel -1");
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.gpuLevel -1")) return;
 
-                await ExecuteAdbCommand("shell setprop debug.oculus.foveation.level -1");
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.foveation.level -1")) return;
 
-                await ExecuteAdbCommand("shell setprop debug.oculus.refreshRate -1");
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.refreshRate -1")) return;
 
-                await ExecuteAdbCommand("shell setprop debug.oculus.appSW -1");
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.appSW -1")) return;
 
-                await ExecuteAdbCommand("shell setprop debug.oculus.dynamicRes -1");
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.dynamicRes -1")) return;
 
-                await ExecuteAdbCommand("shell setprop debug.oculus.capture.width 0");
-                await ExecuteAdbCommand("shell setprop debug.oculus.capture.height 0");
-                await ExecuteAdbCommand("shell setprop debug.oculus.capture.fps 0");
-                await ExecuteAdbCommand("shell setprop debug.oculus.capture.bitrate 0");
-                await ExecuteAdbCommand("shell setprop debug.oculus.capture.eye 0");
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.capture.width 0")) return;
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.capture.height 0")) return;
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.capture.fps 0")) return;
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.capture.bitrate 0")) return;
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.capture.eye 0")) return;
 
-                await ExecuteAdbCommand("shell setprop debug.oculus.screencast.width 0");
-                await ExecuteAdbCommand("shell setprop debug.oculus.screencast.height 0");
-                await ExecuteAdbCommand("shell setprop debug.oculus.screencast.bitrate 0");
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.screencast.width 0")) return;
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.screencast.height 0")) return;
+                if (!await ExecuteAdbCommand("shell setprop debug.oculus.screencast.bitrate 0")) return;
 
                 AppendOutput("✅ 已恢复所有默认设置\n\n");
                 ShowMessage("已恢复默认设置");

@@ -31,8 +31,9 @@ namespace QuestCastingTool.Pages
             _mainWindow.DeviceStatusChanged += OnDeviceStatusChanged;
             await RefreshDeviceInfo();
 
-            // The timer starts only after the first refresh has finished. It then refreshes every
-            // 5 s until Unloaded stops it.
+            // The timer starts only after the first refresh has finished, and only if the page is
+            // still shown then. It then refreshes every 5 s until Unloaded stops it.
+            if (!IsLoaded) return;
             _refreshTimer = new System.Windows.Threading.DispatcherTimer
             {
                 Interval = TimeSpan.FromSeconds(5)
@@ -120,6 +121,9 @@ namespace QuestCastingTool.Pages
             else
             {
                 DeviceTitle.Text = "设备信息与投屏";
+                DeviceImageCard.Visibility = Visibility.Collapsed;
+                FirmwareRow.Visibility = Visibility.Collapsed;
+                FirmwareSeparator.Visibility = Visibility.Collapsed;
             }
 
             if (device.IsWireless)
@@ -165,13 +169,18 @@ namespace QuestCastingTool.Pages
             {
                 var buildBranch = await ExecuteAdbCommand("shell getprop ro.build.branch") ?? "";
                 // Takes the first "v" followed by digits in the branch name, so "abc-v62" gives
-                // "v62". The row stays hidden when nothing matches.
+                // "v62". The row is hidden when nothing matches.
                 var match = Regex.Match(buildBranch, @"v(\d+)");
                 if (match.Success)
                 {
                     FirmwareVersion.Text = $"v{match.Groups[1].Value}";
                     FirmwareRow.Visibility = Visibility.Visible;
                     FirmwareSeparator.Visibility = Visibility.Visible;
+                }
+                else
+                {
+                    FirmwareRow.Visibility = Visibility.Collapsed;
+                    FirmwareSeparator.Visibility = Visibility.Collapsed;
                 }
             }
 
@@ -250,6 +259,10 @@ namespace QuestCastingTool.Pages
                         WifiRssiSeparator.Visibility = Visibility.Visible;
                     }
                 }
+            }
+            else
+            {
+                NetworkCard.Visibility = Visibility.Collapsed;
             }
         }
 
@@ -373,8 +386,8 @@ namespace QuestCastingTool.Pages
 
         /// <summary>
         /// The track's ActualWidth is 0 until layout has run, so the width is set at Loaded
-        /// priority. If the track is still unmeasured, setting the width waits for its Loaded
-        /// event. Example: a 300 px track at 40% gives 120 px.
+        /// priority. If the track is still unmeasured, setting the width waits for its first size
+        /// change. Example: a 300 px track at 40% gives 120 px.
         /// </summary>
         private void UpdateHeadsetBattery(Border progressBar, TextBlock textBlock, int level)
         {
@@ -394,10 +407,16 @@ namespace QuestCastingTool.Pages
                     }
                     else
                     {
-                        parent.Loaded += (s, e) =>
+                        // The track is already loaded but not laid out yet (its card is still
+                        // hidden), so the width is set on its first size change; the handler
+                        // removes itself.
+                        SizeChangedEventHandler onSized = null;
+                        onSized = (s, e) =>
                         {
+                            parent.SizeChanged -= onSized;
                             progressBar.Width = parent.ActualWidth * level / 100.0;
                         };
+                        parent.SizeChanged += onSized;
                     }
                 }), System.Windows.Threading.DispatcherPriority.Loaded);
             }

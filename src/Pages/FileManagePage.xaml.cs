@@ -37,6 +37,7 @@ namespace QuestCastingTool.Pages
         /// showing the old collection.
         /// </summary>
         private ObservableCollection<FileEntry> _fileEntries = new ObservableCollection<FileEntry>();
+        private List<FileEntry> _allEntries = new List<FileEntry>(); // 当前目录的全部条目，搜索从这里过滤
         /// <summary>
         /// Valid values are "name", "size" and "time", set from the sort menu.
         /// </summary>
@@ -121,6 +122,7 @@ namespace QuestCastingTool.Pages
                 var lsOutput = await _adbHelper.ExecuteAdbCommandPublic($"shell ls -lh {escapedPath}");
                 
                 var entries = ParseLsOutput(lsOutput, path);
+                _allEntries = entries;
                 DisplayFileList(entries);
                 
                 // 更新返回按钮状态
@@ -772,8 +774,8 @@ namespace QuestCastingTool.Pages
                 // 隐藏进度浮层
                 HideProgressOverlay();
                 
-                // 判断是否成功：检查文件是否存在
-                if (!string.IsNullOrEmpty(output) && File.Exists(savePath))
+                // 判断是否成功：检查文件是否存在（覆盖时旧文件也在，所以还要看输出里没有错误）
+                if (!string.IsNullOrEmpty(output) && !output.Contains("error") && File.Exists(savePath))
                 {
                     ModernMessageBox.ShowSuccess($"✅ 文件已下载到：\n{savePath}", "下载成功", Window.GetWindow(this));
                 }
@@ -906,7 +908,7 @@ namespace QuestCastingTool.Pages
             else
             {
                 // 搜索过滤当前列表
-                DisplayFileList(_fileEntries.ToList());
+                DisplayFileList(_allEntries);
             }
         }
         
@@ -1085,7 +1087,7 @@ namespace QuestCastingTool.Pages
                             // 使用 AdbHelper 执行下载
                             string output = await _adbHelper.ExecuteAdbCommandPublic($"pull \"{item.FullPath}\" \"{savePath}\"");
                             
-                            if (!string.IsNullOrEmpty(output) && File.Exists(savePath))
+                            if (!string.IsNullOrEmpty(output) && !output.Contains("error") && File.Exists(savePath))
                             {
                                 successCount++;
                             }

@@ -29,6 +29,8 @@ namespace QuestCastingTool.Pages
         private string networkSpeed = "0 KB/s";
         private long lastRxBytes = 0;
         private long lastTxBytes = 0;
+        private long lastCpuTotal = 0;
+        private long lastCpuIdle = 0;
         private Dictionary<string, string> _appNameCache = new Dictionary<string, string>();
         private HashSet<string> _vrAppCache = new HashSet<string>();
         private bool _appNameCacheLoaded = false;
@@ -186,10 +188,15 @@ namespace QuestCastingTool.Pages
                             if (cpuNumbers.Length >= 4)
                             {
                                 // After dropping the "cpu" label, index 3 is idle and every other
-                                // field, including iowait, counts as busy. Example: 100 0 50 850
-                                // gives total 1000, idle 850, 15.0%.
-                                long idle = cpuNumbers[3];
-                                long total = cpuNumbers.Sum();
+                                // field, including iowait, counts as busy. The counters run from
+                                // boot, so the usage is taken from the change since the last
+                                // sample (the first sample gives the average since boot).
+                                // Example: a change of 100 0 50 850 gives total 1000, idle 850,
+                                // 15.0%.
+                                long idle = cpuNumbers[3] - lastCpuIdle;
+                                long total = cpuNumbers.Sum() - lastCpuTotal;
+                                lastCpuIdle = cpuNumbers[3];
+                                lastCpuTotal = cpuNumbers.Sum();
 
                                 if (total > 0)
                                 {
@@ -397,7 +404,8 @@ namespace QuestCastingTool.Pages
                     return;
                 }
 
-                string output = await ExecuteAdbCommand(killCmd);
+                // Called directly so that a refused kill reaches the catch below.
+                string output = await _adbHelper.ExecuteAdbCommandPublic(killCmd);
 
                 ModernMessageBox.ShowSuccess($"✅ 已终止 {process.DisplayName}", "成功", Window.GetWindow(this));
 

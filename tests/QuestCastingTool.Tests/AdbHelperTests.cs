@@ -69,5 +69,15 @@ namespace QuestCastingTool.Tests
             Assert.Contains("ADB Error", error.Message);
             Assert.Contains("/sdcard/missing/: No such file or directory", error.Message);
         }
+
+        [Fact]
+        public async Task ACommandTheHeadsetDoesNotAnswerTimesOut()
+        {
+            new StandInHeadset();
+            var adb = new AdbHelper();
+            await adb.GetDeviceInfo();
+
+            await Assert.ThrowsAsync<System.TimeoutException>(() => adb.ExecuteAdbCommandPublic("shell sleep 30"));
+        }
     }
 }
