@@ -21,6 +21,9 @@ namespace QuestCastingTool
         /// Tells a real exit apart from a window close that should only hide to the tray.
         /// </summary>
         private bool _isRealClosing = false;
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
         private System.Windows.Threading.DispatcherTimer _deviceMonitorTimer;
         private bool _isCheckingDevice;
         private System.Windows.Threading.DispatcherTimer _vipStatusMonitorTimer;
@@ -1161,7 +1164,13 @@ namespace QuestCastingTool
                         }
                         
                         var hIcon = resizedBitmap.GetHicon();
-                        _notifyIcon.Icon = System.Drawing.Icon.FromHandle(hIcon);
+                        // FromHandle does not own the handle, so the icon is cloned (the clone
+                        // owns its own copy) and the handle from GetHicon is destroyed.
+                        using (var handleIcon = System.Drawing.Icon.FromHandle(hIcon))
+                        {
+                            _notifyIcon.Icon = (System.Drawing.Icon)handleIcon.Clone();
+                        }
+                        DestroyIcon(hIcon);
                         // GetHicon has already produced the icon handle, so the bitmap can be
                         // disposed here.
                         resizedBitmap.Dispose();

@@ -98,6 +98,11 @@ namespace QuestCastingTool
 
                     mainWindow.BeginAnimation(UIElement.OpacityProperty, fadeOutAnimation);
                 }
+                else
+                {
+                    // 还没有主窗口（如启动时）：没有可播放动画的对象，直接切换主题
+                    ModernWpf.ThemeManager.Current.ApplicationTheme = theme;
+                }
             }
             else
             {
@@ -193,9 +198,17 @@ namespace QuestCastingTool
             else if (Math.Abs(angle - 90) < 0.01)
                 brush.EndPoint = new System.Windows.Point(0, 1);
             else if (Math.Abs(angle - 180) < 0.01)
-                brush.EndPoint = new System.Windows.Point(-1, 0);
+            {
+                // 从右到左：起点在右边，终点在左边
+                brush.StartPoint = new System.Windows.Point(1, 0);
+                brush.EndPoint = new System.Windows.Point(0, 0);
+            }
             else if (Math.Abs(angle - 270) < 0.01)
-                brush.EndPoint = new System.Windows.Point(0, -1);
+            {
+                // 从下到上：起点在底边，终点在顶边
+                brush.StartPoint = new System.Windows.Point(0, 1);
+                brush.EndPoint = new System.Windows.Point(0, 0);
+            }
 
             // Two stops only: the start colour at offset 0, the end colour at 1.
             brush.GradientStops.Add(new GradientStop(startColor, 0));

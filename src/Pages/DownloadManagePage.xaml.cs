@@ -899,6 +899,7 @@ namespace QuestCastingTool.Pages
                 // results do not affect the outcome, and an archive with no APK returns false even
                 // if folders were copied.
                 bool anySuccess = false;
+                string failMessage = "ZIP中未找到APK文件";
 
                 // 2. 安装 APK
                 for (int i = 0; i < apkFiles.Length; i++)
@@ -908,11 +909,12 @@ namespace QuestCastingTool.Pages
                     task.InstallMessage = $"正在安装 APK ({i + 1}/{apkFiles.Length})...";
                     _downloadManager.NotifyTaskUpdate(task);
 
-                    // The throwaway task receives any failure message from InstallApkFile, so the
-                    // visible task only ever shows the progress text.
+                    // The throwaway task receives any failure message from InstallApkFile; the
+                    // last one becomes the visible task's message if no APK installs.
                     var tempTask = new DownloadTaskInfo { FilePath = apk, FileName = System.IO.Path.GetFileName(apk) };
                     bool ok = await InstallApkFile(tempTask);
                     if (ok) anySuccess = true;
+                    else failMessage = tempTask.InstallMessage;
                 }
 
                 // 3. 安装 OBB
@@ -946,6 +948,8 @@ namespace QuestCastingTool.Pages
                 }
                 catch { }
 
+                if (!anySuccess)
+                    task.InstallMessage = failMessage;
                 return anySuccess;
             }
             catch (Exception ex)

@@ -4,6 +4,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -408,7 +409,7 @@ namespace QuestCastingTool.Pages
             updateButton.Click += (s, ev) =>
             {
                 dialog.Close();
-                DownloadAndInstallUpdate(downloadUrl);
+                DownloadAndInstallUpdate(downloadUrl, versionName);
             };
             buttonPanel.Children.Add(updateButton);
 
@@ -435,7 +436,7 @@ namespace QuestCastingTool.Pages
             }
         }
 
-        private void DownloadAndInstallUpdate(string downloadUrl)
+        private void DownloadAndInstallUpdate(string downloadUrl, string versionName)
         {
             try
             {
@@ -457,7 +458,7 @@ namespace QuestCastingTool.Pages
                     Directory.CreateDirectory(updatesFolder);
                 }
 
-                var fileName = $"魔趣X助手_v1.0.2_更新.exe";
+                var fileName = $"魔趣X助手_v{versionName}_更新.exe";
                 _pendingUpdateFilePath = Path.Combine(updatesFolder, fileName);
 
                 // 如果文件已存在，先删除
@@ -477,7 +478,7 @@ namespace QuestCastingTool.Pages
                 _downloadManager.AddTask(
                     url: downloadUrl,
                     savePath: _pendingUpdateFilePath,
-                    name: $"魔趣X助手 更新包 v1.0.2",
+                    name: $"魔趣X助手 更新包 v{versionName}",
                     headers: null
                 );
 
@@ -497,6 +498,13 @@ namespace QuestCastingTool.Pages
                 if (!File.Exists(installerPath))
                 {
                     ModernMessageBox.ShowError("更新文件不存在，无法安装", "错误", Window.GetWindow(this));
+                    return;
+                }
+
+                // 以管理员权限运行前，校验安装程序的数字签名（Authenticode），未签名或被篡改则不运行
+                if (!HasValidSignature(installerPath))
+                {
+                    ModernMessageBox.ShowError($"更新包的数字签名无效，已取消安装：\n{installerPath}", "错误", Window.GetWindow(this));
                     return;
                 }
 
@@ -542,6 +550,64 @@ namespace QuestCastingTool.Pages
             }
         }
 
+        /// <summary>
+        /// WinVerifyTrust with WINTRUST_ACTION_GENERIC_VERIFY_V2: true only for a file whose
+        /// Authenticode signature is intact and chains to a trusted root.
+        /// </summary>
+        private static bool HasValidSignature(string filePath)
+        {
+            var fileInfo = new WinTrustFileInfo { cbStruct = (uint)Marshal.SizeOf<WinTrustFileInfo>(), pcwszFilePath = filePath };
+            var pFile = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustFileInfo>());
+            try
+            {
+                Marshal.StructureToPtr(fileInfo, pFile, false);
+                var data = new WinTrustData
+                {
+                    cbStruct = (uint)Marshal.SizeOf<WinTrustData>(),
+                    dwUIChoice = 2,    // WTD_UI_NONE
+                    dwUnionChoice = 1, // WTD_CHOICE_FILE
+                    pFile = pFile
+                };
+                var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+                return WinVerifyTrust(IntPtr.Zero, ref action, ref data) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure<WinTrustFileInfo>(pFile);
+                Marshal.FreeHGlobal(pFile);
+            }
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid pgActionID, ref WinTrustData pWVTData);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo
+        {
+            public uint cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public uint cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public uint dwUIChoice;
+            public uint fdwRevocationChecks;
+            public uint dwUnionChoice;
+            public IntPtr pFile;
+            public uint dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public uint dwProvFlags;
+            public uint dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
         #endregion
 
         #region 消息提示
@@ -571,10 +637,14 @@ namespace QuestCastingTool.Pages
         private void HideMessage()
         {
             var hideAnimation = (Storyboard)FindResource("HideMessageAnimation");
-            hideAnimation.Completed += (s, e) =>
+            // 共用的动画：处理器执行一次后自行移除，不会越积越多
+            EventHandler onHidden = null;
+            onHidden = (s, e) =>
             {
+                hideAnimation.Completed -= onHidden;
                 MessageCard.Visibility = Visibility.Collapsed;
             };
+            hideAnimation.Completed += onHidden;
             hideAnimation.Begin(MessageCard);
         }
 
