@@ -20,6 +20,7 @@ namespace QuestCastingTool.Pages
     {
         private readonly string _articleId;
         private ArticleResult? _article;
+        private bool _favoriteToggled; // 点过收藏按钮后，后台查询到的旧状态不再覆盖
         private string _version = "";
         private string _fileSize = "";
         private string? _packageName;
@@ -151,11 +152,13 @@ namespace QuestCastingTool.Pages
                     {
                         try
                         {
-                            _article.IsFavorite = await TallaNexApiClient.GetFavoriteStatus(_articleId, state.Token);
+                            var isFavorite = await TallaNexApiClient.GetFavoriteStatus(_articleId, state.Token);
 
                             // 在UI线程刷新收藏图标
                             await Dispatcher.InvokeAsync(() =>
                             {
+                                if (_favoriteToggled) return;
+                                _article.IsFavorite = isFavorite;
                                 if (TopFavoriteIcon != null)
                                 {
                                     TopFavoriteIcon.Source = new BitmapImage(new Uri(_article.IsFavorite ? "/assets/drawable/ic_love_1.png" : "/assets/drawable/ic_love_0.png", UriKind.Relative));
@@ -1027,6 +1030,7 @@ namespace QuestCastingTool.Pages
                     // non-numeric article id makes int.Parse throw, which the catch below shows as
                     // an error.
                     var isFavorite = await TallaNexApiClient.ToggleFavorite(int.Parse(_articleId), state.Token);
+                    _favoriteToggled = true;
                     _article.IsFavorite = isFavorite;
                     // 刷新顶部收藏图标
                     if (TopFavoriteIcon != null)
@@ -1038,6 +1042,8 @@ namespace QuestCastingTool.Pages
                 catch (TokenExpiredException)
                 {
                     ModernMessageBox.ShowWarning("登录已过期，请重新登录", "提示", Window.GetWindow(this));
+                    // 清除过期的登录状态，下次点击时提示登录
+                    UserStateManager.ClearUserState();
                 }
                 catch (Exception ex)
                 {

@@ -42,6 +42,7 @@ namespace QuestCastingTool.Pages
         /// instance of this page reads and writes the same set.
         /// </summary>
         private static int _savedPage = 1;
+        private static int _savedTotalPages = 1;
         private static List<TallaNexArticle> _savedArticles = new List<TallaNexArticle>();
         private static bool _savedIsGridView = false;
         private static string _savedSort = "new";
@@ -51,6 +52,14 @@ namespace QuestCastingTool.Pages
         /// </summary>
         private static List<string> _savedTags = new List<string> { null, null, null, null, null };
         private static bool _hasState = false;
+
+        static TallaNexStorePage()
+        {
+            // The instance handler is removed while the page is not shown, so a login, logout or
+            // domain switch made meanwhile must still drop the snapshot (old domain, old
+            // favourite flags); the page then loads afresh when it is shown again.
+            UserStateManager.UserStateChanged += (s, e) => _hasState = false;
+        }
 
         private int _currentPage = 1;
         private int _totalPages = 1;
@@ -64,6 +73,11 @@ namespace QuestCastingTool.Pages
         /// Reentrancy guard for LoadArticles, held for first-page and next-page loads alike.
         /// </summary>
         private bool _isLoadingMore = false;
+        /// <summary>
+        /// Raised by every reset load; a load that finds it changed when its page arrives drops
+        /// that page, since a newer reset has cleared the list meanwhile.
+        /// </summary>
+        private int _loadGeneration = 0;
         /// <summary>
         /// Recomputed after every successful load from the current and total page counts.
         /// </summary>
@@ -103,11 +117,17 @@ namespace QuestCastingTool.Pages
             // 绑定滚动事件
             ArticlesScrollViewer.ScrollChanged += ArticlesScrollViewer_ScrollChanged;
 
+            // Unloaded removes the user-state handler, so it is added again on each Loaded (the
+            // removal first keeps the constructor's subscription from counting twice).
+            UserStateManager.UserStateChanged -= OnUserStateChanged;
+            UserStateManager.UserStateChanged += OnUserStateChanged;
+
             // 检查是否有保存的状态
             if (_hasState)
             {
                 // 恢复之前的状态
                 _currentPage = _savedPage;
+                _totalPages = _savedTotalPages;
                 // A copy, so items loaded later on this instance do not change the saved list
                 // until the next Unloaded.
                 _allArticles = new List<TallaNexArticle>(_savedArticles);
@@ -141,6 +161,7 @@ namespace QuestCastingTool.Pages
             // 保存当前状态
             _savedScrollOffset = ArticlesScrollViewer.VerticalOffset;
             _savedPage = _currentPage;
+            _savedTotalPages = _totalPages;
             // Copied rather than shared; the saved list must not follow later Clear or AddRange
             // calls on _allArticles.
             _savedArticles = new List<TallaNexArticle>(_allArticles);
@@ -149,12 +170,13 @@ namespace QuestCastingTool.Pages
             _savedSearch = _searchQuery;
             _savedTags = new List<string>(_selectedTags);
             // From now on, a new instance of this page restores this snapshot instead of fetching
-            // page 1. Only OnUserStateChanged clears the flag.
+            // page 1. Only a change of user state clears the flag.
             _hasState = true;
 
             // 取消订阅
             ModernWpf.ThemeManager.Current.ActualApplicationThemeChanged -= OnThemeChanged;
             UserStateManager.UserStateChanged -= OnUserStateChanged;
+            ArticlesScrollViewer.ScrollChanged -= ArticlesScrollViewer_ScrollChanged;
         }
 
         /// <summary>
@@ -262,10 +284,12 @@ namespace QuestCastingTool.Pages
         /// </summary>
         private async Task LoadArticles(bool resetPage = false)
         {
-            // Returns at once while any load is running, whether it is a first-page load or a
-            // next-page load; a refresh made during a load-more is dropped. The flag is set inside
-            // the try, so the finally below always clears it.
-            if (_isLoadingMore) return;
+            // A next-page load returns at once while any load is running. A reset load always
+            // goes ahead (a refresh, filter or user change must not be dropped), and the page of
+            // any load started before it is discarded. The flag is set inside the try, and the
+            // finally below clears it unless a newer reset load now holds it.
+            if (_isLoadingMore && !resetPage) return;
+            int generation = resetPage ? ++_loadGeneration : _loadGeneration;
 
             try
             {
@@ -306,6 +330,10 @@ namespace QuestCastingTool.Pages
                             ShowError("请先登录后查看收藏");
                             ShowLoading(false);
                         }
+                        else
+                        {
+                            Dispatcher.Invoke(() => LoadingMorePanel.Visibility = Visibility.Collapsed);
+                        }
                         _isLoadingMore = false;
 
                         // 自动切换回"全部"视图
@@ -326,6 +354,10 @@ namespace QuestCastingTool.Pages
                         {
                             ShowError("登录已过期，请重新登录");
                             ShowLoading(false);
+                        }
+                        else
+                        {
+                            Dispatcher.Invoke(() => LoadingMorePanel.Visibility = Visibility.Collapsed);
                         }
 
                         // 自动切换回"全部"视图
@@ -349,6 +381,14 @@ namespace QuestCastingTool.Pages
                         modeTags: _selectedTags.ElementAtOrDefault(3),
                         languageTags: _selectedTags.ElementAtOrDefault(4)
                     );
+                }
+
+                // 期间有新的重置加载：这一页属于旧列表，丢弃
+                if (generation != _loadGeneration)
+                {
+                    if (!resetPage)
+                        Dispatcher.Invoke(() => LoadingMorePanel.Visibility = Visibility.Collapsed);
+                    return;
                 }
 
                 _totalPages = result.TotalPages;
@@ -387,7 +427,13 @@ namespace QuestCastingTool.Pages
             }
             catch (Exception ex)
             {
-                if (resetPage)
+                if (generation != _loadGeneration)
+                {
+                    // 旧请求的失败不影响新的加载
+                    if (!resetPage)
+                        Dispatcher.Invoke(() => LoadingMorePanel.Visibility = Visibility.Collapsed);
+                }
+                else if (resetPage)
                 {
                     ShowError($"加载失败: {ex.Message}");
                     ShowLoading(false);
@@ -396,6 +442,8 @@ namespace QuestCastingTool.Pages
                 {
                     // 隐藏加载更多指示器并显示错误
                     Dispatcher.Invoke(() => LoadingMorePanel.Visibility = Visibility.Collapsed);
+                    // The page number goes back, so the next scroll asks for the same page again.
+                    _currentPage--;
                     // A failed next page shows a dialog instead of the error panel, so the items
                     // already loaded stay on screen.
                     ModernMessageBox.ShowError($"加载更多失败: {ex.Message}", owner: Window.GetWindow(this));
@@ -403,7 +451,8 @@ namespace QuestCastingTool.Pages
             }
             finally
             {
-                _isLoadingMore = false;
+                if (generation == _loadGeneration)
+                    _isLoadingMore = false;
             }
         }
 

@@ -417,11 +417,11 @@ namespace QuestCastingTool.TallaNex
                     }
                 }
 
-                // 假设每页是16个，计算总页数
-                int totalPages = (int)Math.Ceiling(articles.Count / 16.0);
+                // 假设每页是16个：接口不返回总数，满页说明可能还有下一页
+                int totalPages = favoritesList.Count >= 16 ? page + 1 : page;
                 
-                // TotalPages is worked out from the items on this page only. For example, 16 items
-                // give ceil(16/16) = 1, and 0 items give 0, which is raised to 1.
+                // TotalPages is worked out from this page alone: a full page of 16 on page 1 gives
+                // 2, so the next page can be asked for; a shorter page makes this page the last.
                 return new ArticleListResult
                 {
                     Articles = articles,

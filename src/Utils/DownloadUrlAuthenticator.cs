@@ -12,13 +12,13 @@ namespace QuestCastingTool.Utils
     /// </summary>
     public static class DownloadUrlAuthenticator
     {
-        // 123雲盘CDN认证参数
+        // 123雲盘CDN认证参数（签名私钥不写在程序里，从设置 Pan123PrivateKey 读取）
         private const string PAN_123_UID = "YOUR_123PAN_UID";
-        private const string PAN_123_KEY = "YOUR_123PAN_PRIVATE_KEY";
+        private static string PAN_123_KEY => UserStateManager.Instance.GetSetting("Pan123PrivateKey");
         private const string PAN_123_AUTH_KEY = "YOUR_AUTH_KEY";
         
-        // HMAC认证参数
-        private const string HMAC_SECRET_KEY = "your_secret_key";
+        // HMAC认证参数（签名密钥不写在程序里，从设置 HmacSecretKey 读取）
+        private static string HMAC_SECRET_KEY => UserStateManager.Instance.GetSetting("HmacSecretKey");
         
         /// <summary>
         /// 根据URL域名添加相应的认证参数

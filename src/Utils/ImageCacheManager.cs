@@ -204,7 +204,7 @@ namespace QuestCastingTool.Utils
         {
             try
             {
-                var response = await _httpClient.GetAsync(url);
+                using var response = await _httpClient.GetAsync(url);
                 // A non-success status returns null, and nothing is cached in memory or on disk.
                 if (!response.IsSuccessStatusCode)
                     return null;

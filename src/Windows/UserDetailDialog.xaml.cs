@@ -115,6 +115,10 @@ namespace QuestCastingTool.Windows
                     {
                         UserLevel.Text = _userState.LoginData.Level.Lv.Name ?? "-";
                     }
+                    else
+                    {
+                        UserLevel.Text = "-";
+                    }
 
                     // 积分
                     if (!string.IsNullOrEmpty(_userState.LoginData.Credit))

@@ -36,7 +36,7 @@ namespace QuestCastingTool.Windows
                 Interval = TimeSpan.FromMilliseconds(100)
             };
             // Ticks every 100 ms, so the slider and time text refresh ten times a second. The
-            // timer starts in MediaOpened and is stopped on end, failure and close.
+            // timer starts in MediaOpened and on play, and is stopped on end, failure and close.
             _timer.Tick += Timer_Tick;
             
             // 设置初始音量
@@ -111,7 +111,8 @@ namespace QuestCastingTool.Windows
 
         private void UpdateTimeText()
         {
-            var currentTime = VideoPlayer.Position;
+            // While the thumb is dragged, the time follows the slider, not the player.
+            var currentTime = _isUserDragging ? TimeSpan.FromSeconds(ProgressSlider.Value) : VideoPlayer.Position;
             var totalTime = VideoPlayer.NaturalDuration.HasTimeSpan 
                 ? VideoPlayer.NaturalDuration.TimeSpan 
                 : TimeSpan.Zero;
@@ -142,11 +143,14 @@ namespace QuestCastingTool.Windows
             {
                 VideoPlayer.Position = TimeSpan.Zero;
                 VideoPlayer.Play();
+                _timer.Start();
                 PlayPauseIcon.Text = "⏸";
             }
             else if (PlayPauseIcon.Text == "▶")
             {
+                // The end of the video stops the timer, so a replay starts it again.
                 VideoPlayer.Play();
+                _timer.Start();
                 PlayPauseIcon.Text = "⏸";
             }
             else
@@ -237,7 +241,9 @@ namespace QuestCastingTool.Windows
         {
             if (_isFullscreen)
             {
-                // 退出全屏
+                // 退出全屏（自动隐藏的控制栏重新显示）
+                _controlPanelTimer?.Stop();
+                ControlPanel.Opacity = 1;
                 WindowState = _previousWindowState;
                 WindowStyle = _previousWindowStyle;
                 _isFullscreen = false;
@@ -302,12 +308,15 @@ namespace QuestCastingTool.Windows
         private void ControlPanel_MouseEnter(object sender, MouseEventArgs e)
         {
             _controlPanelTimer?.Stop();
+            ControlPanel.Opacity = 1;
         }
 
         private void ControlPanel_MouseLeave(object sender, MouseEventArgs e)
         {
             // Auto-hide runs only in fullscreen. Each leave replaces the previous timer and
-            // entering the panel stops it, so the panel hides 3 seconds after the last leave.
+            // entering the panel stops it, so the panel hides 3 seconds after the last leave. It
+            // is made transparent rather than collapsed, so it still sees the mouse enter and
+            // shows again.
             if (_isFullscreen)
             {
                 _controlPanelTimer?.Stop();
@@ -317,7 +326,7 @@ namespace QuestCastingTool.Windows
                 };
                 _controlPanelTimer.Tick += (s, args) =>
                 {
-                    ControlPanel.Visibility = Visibility.Collapsed;
+                    ControlPanel.Opacity = 0;
                     _controlPanelTimer?.Stop();
                 };
                 _controlPanelTimer.Start();

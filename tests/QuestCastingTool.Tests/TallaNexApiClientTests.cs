@@ -1,4 +1,8 @@
+using System;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using QuestCastingTool.TallaNex;
 using Xunit;
@@ -82,11 +86,13 @@ namespace QuestCastingTool.Tests
         [Fact]
         public async Task FavouritesAreListedToggledAndReadWithTheToken()
         {
+            const string favourite =
+                "{\"id\":\"59870\",\"thumb\":\"https://img.example/a.jpg\",\"title\":{\"name\":\"Beat Saber\",\"link\":\"https://www.vrmoo.net/subject/59870.html\"}," +
+                "\"data\":{\"meta\":{\"date_normal\":\"2026-01-02\",\"tags\":[{\"name\":\"节奏\"}],\"cats\":[{\"name\":\"游戏\"}]}}}";
             _site.Serve(r => r.Path switch
             {
                 "/wp-json/xmw/v1/getUserFollowData" => TestResponse.Json(
-                    "[{\"id\":\"59870\",\"thumb\":\"https://img.example/a.jpg\",\"title\":{\"name\":\"Beat Saber\",\"link\":\"https://www.vrmoo.net/subject/59870.html\"}," +
-                    "\"data\":{\"meta\":{\"date_normal\":\"2026-01-02\",\"tags\":[{\"name\":\"节奏\"}],\"cats\":[{\"name\":\"游戏\"}]}}}]"),
+                    "[" + string.Join(",", Enumerable.Repeat(favourite, r.Form["user_id"] == "16" ? 16 : 1)) + "]"),
                 "/wp-json/b2/v1/userFavorites" => r.Headers["Authorization"] == "Bearer expired" ? TestResponse.Json("{}", 401) : TestResponse.Json("[null, true]"),
                 "/wp-json/b2/v1/getPostFavorites" => TestResponse.Json("{\"favorites_isset\": true}"),
                 _ => TestResponse.Json("{}", 404)
@@ -106,6 +112,10 @@ namespace QuestCastingTool.Tests
             Assert.True(status);
             Assert.All(_site.Requests, r => Assert.Equal("Bearer jwt-1", r.Headers["Authorization"]));
             await Assert.ThrowsAsync<TokenExpiredException>(() => TallaNexApiClient.ToggleFavorite(59870, "expired"));
+
+            // The list gives no total: a full page of 16 means there may be a next page.
+            Assert.Equal(1, favourites.TotalPages);
+            Assert.Equal(3, (await TallaNexApiClient.GetUserFavorites(2, "16", "jwt-1")).TotalPages);
         }
 
         [Fact]
@@ -144,12 +154,22 @@ namespace QuestCastingTool.Tests
                 ? TestResponse.Json("[{\"name\":\"下载\",\"url\":[{\"name\":\"直链\",\"url\":\"https://dl.files.example/g/game.apk\"},{\"name\":\"CDN\",\"url\":\"https://vip.123pan.cn/1/game.zip\"},{\"name\":\"夸克\",\"url\":\"https://pan.quark.cn/s/abc\"}]}]")
                 : TestResponse.Json("[]"));
 
+            UserStateManager.Instance.SaveSetting("HmacSecretKey", "hmac-secret");
+            UserStateManager.Instance.SaveSetting("Pan123PrivateKey", "pan-secret");
+
             var options = await TallaNexApiClient.GetDownloadUrl("7", "jwt-1");
 
             Assert.Equal("Bearer jwt-1", _site.Requests.First().Headers["Authorization"]);
             var links = options.Single().Url;
-            Assert.Matches(@"^https://dl\.files\.example(:443)?/g/game\.apk\?auth=.+&timestamp=\d+&signature=[0-9a-f]{64}$", links[0].Url);
-            Assert.Matches(@"^https://vip\.123pan\.cn(:443)?/1/game\.zip\?auth_key=\d+-\d+-.+-[0-9a-f]{32}$", links[1].Url);
+            // Both links are signed with the keys from the settings.
+            var hmac = Regex.Match(links[0].Url, @"^https://dl\.files\.example(:443)?/g/game\.apk\?auth=(.+)&timestamp=(\d+)&signature=([0-9a-f]{64})$");
+            Assert.True(hmac.Success, links[0].Url);
+            var expected = HMACSHA256.HashData(Encoding.UTF8.GetBytes("hmac-secret"), Encoding.UTF8.GetBytes($"/g/game.apk-{hmac.Groups[3].Value}-{hmac.Groups[2].Value}"));
+            Assert.Equal(Convert.ToHexString(expected).ToLowerInvariant(), hmac.Groups[4].Value);
+            var pan = Regex.Match(links[1].Url, @"^https://vip\.123pan\.cn(:443)?/1/game\.zip\?auth_key=(\d+-\d+-.+)-([0-9a-f]{32})$");
+            Assert.True(pan.Success, links[1].Url);
+            expected = MD5.HashData(Encoding.UTF8.GetBytes($"/1/game.zip-{pan.Groups[2].Value}-pan-secret"));
+            Assert.Equal(Convert.ToHexString(expected).ToLowerInvariant(), pan.Groups[3].Value);
             Assert.Equal("https://pan.quark.cn/s/abc", links[2].Url);
             var none = await Assert.ThrowsAnyAsync<System.Exception>(() => TallaNexApiClient.GetDownloadUrl("8", "jwt-1"));
             Assert.Contains("无下载权限", none.Message);
