@@ -24,6 +24,7 @@ namespace QuestCastingTool
 
         [System.Runtime.InteropServices.DllImport("user32.dll")]
         private static extern bool DestroyIcon(IntPtr hIcon);
+
         private System.Windows.Threading.DispatcherTimer _deviceMonitorTimer;
         private bool _isCheckingDevice;
         private System.Windows.Threading.DispatcherTimer _vipStatusMonitorTimer;
