@@ -61,12 +61,7 @@ namespace QuestCastingTool
                 }
             });
 
-            var defaultIcon = CreateDefaultIcon();
-            if (defaultIcon == null)
-            {
-                defaultIcon = await Task.FromResult<BitmapImage>(null);
-            }
-            return defaultIcon;
+            return CreateDefaultIcon();
         }
 
         private static async Task<BitmapImage> DownloadCloudIconAsync(string packageName)

@@ -105,8 +105,7 @@ namespace QuestCastingTool.Pages
             {
                 // The title uses the whole-GB total. The storage row
                 // shows one decimal instead.
-                int storageGB = device.StorageTotalGB;
-                DeviceTitle.Text = $"{questInfo.DisplayName} {storageGB}GB";
+                DeviceTitle.Text = $"{questInfo.DisplayName} {device.StorageTotalGB}GB";
                 DeviceImageCard.Visibility = Visibility.Visible;
                 try
                 {
