@@ -139,10 +139,10 @@ namespace QuestCastingTool
             // The key is stored even when it is not in the palette; the accent then stays
             // unchanged.
             _currentSeedColorKey = colorKey;
-            var Color = GetColorFromKey(colorKey);
-            if (Color.HasValue)
+            var color = GetColorFromKey(colorKey);
+            if (color.HasValue)
             {
-                ModernWpf.ThemeManager.Current.AccentColor = Color;
+                ModernWpf.ThemeManager.Current.AccentColor = color;
             }
         }
 
