@@ -286,7 +286,7 @@ namespace QuestCastingTool.Pages
                 Margin = new Thickness(0, 0, 0, 20)
             };
 
-            var versionGrid = new StackPanel();
+            var versionPanel = new StackPanel();
             var grid = new Grid();
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Auto) });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -339,8 +339,8 @@ namespace QuestCastingTool.Pages
             Grid.SetColumn(latestValueBlock, 1);
             grid.Children.Add(latestValueBlock);
 
-            versionGrid.Children.Add(grid);
-            versionBorder.Child = versionGrid;
+            versionPanel.Children.Add(grid);
+            versionBorder.Child = versionPanel;
             content.Children.Add(versionBorder);
 
             // 更新内容区域
@@ -468,9 +468,9 @@ namespace QuestCastingTool.Pages
                     {
                         File.Delete(_pendingUpdateFilePath);
                     }
-                    catch (Exception ex1)
+                    catch (Exception ex)
                     {
-                        Debug.WriteLine($"无法删除旧的更新文件：{ex1.Message}");
+                        Debug.WriteLine($"无法删除旧的更新文件：{ex.Message}");
                     }
                 }
 
