@@ -547,7 +547,7 @@ namespace QuestCastingTool.Pages
             {
                 // 指定了文件名时保存到下载目录下的该文件名
                 string savePath = dialog.FileName != null ? Path.Combine(_downloadManager.DownloadPath, dialog.FileName) : null;
-                _downloadManager.AddTask(dialog.DownloadUrl, savePath, dialog.Title ?? dialog.FileName, dialog.ThumbnailUrl);
+                _downloadManager.AddTask(dialog.DownloadUrl, savePath, dialog.DownloadTitle ?? dialog.FileName, dialog.ThumbnailUrl);
             }
         }
 

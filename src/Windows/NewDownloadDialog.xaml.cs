@@ -12,7 +12,7 @@ namespace QuestCastingTool.Windows
         /// </summary>
         public string FileName => !string.IsNullOrWhiteSpace(FileNameTextBox.Text) ? FileNameTextBox.Text.Trim() : null;
 
-        public string Title => !string.IsNullOrWhiteSpace(TitleTextBox.Text) ? TitleTextBox.Text.Trim() : null;
+        public string DownloadTitle => !string.IsNullOrWhiteSpace(TitleTextBox.Text) ? TitleTextBox.Text.Trim() : null;
 
         public string ThumbnailUrl => null;
 
