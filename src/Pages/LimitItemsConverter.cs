@@ -26,23 +26,3 @@ public class LimitItemsConverter : IValueConverter
         throw new NotImplementedException();
     }
 }
-
-public class BoolToFavoriteIconConverter : IValueConverter
-{
-    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-    {
-        if (value is bool isFavorite && isFavorite)
-        {
-            return new BitmapImage(new Uri("/assets/drawable/ic_love_1.png", UriKind.Relative));
-        }
-        else
-        {
-            return new BitmapImage(new Uri("/assets/drawable/ic_love_0.png", UriKind.Relative));
-        }
-    }
-
-    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-    {
-        throw new NotImplementedException();
-    }
-}
