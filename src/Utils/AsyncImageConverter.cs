@@ -56,13 +56,6 @@ namespace QuestCastingTool.Utils
                 // TryAdd keeps the first result if the URL is already cached.
                 _loadedImages.TryAdd(url, image);
                 _loadingUrls.TryRemove(url, out _);
-                
-                if (image != null)
-                {
-                    Application.Current?.Dispatcher.InvokeAsync(() =>
-                    {
-                    }, System.Windows.Threading.DispatcherPriority.Background);
-                }
             }
             catch (Exception)
             {
