@@ -754,35 +754,6 @@ namespace QuestCastingTool.Pages
 
             // 设置数据源
             ArticlesGrid.ItemsSource = _allArticles;
-
-            // 添加容器生成器状态监控
-            ArticlesGrid.ItemContainerGenerator.StatusChanged -= OnItemContainerGeneratorStatusChanged;
-            ArticlesGrid.ItemContainerGenerator.StatusChanged += OnItemContainerGeneratorStatusChanged;
-        }
-
-        private void OnItemContainerGeneratorStatusChanged(object? sender, EventArgs e)
-        {
-            _ = ArticlesGrid.ItemContainerGenerator.Status;
-        }
-
-        // 视觉树查找方法
-        private T? FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
-        {
-            if (parent == null) return null;
-
-            int childrenCount = VisualTreeHelper.GetChildrenCount(parent);
-            for (int i = 0; i < childrenCount; i++)
-            {
-                var child = VisualTreeHelper.GetChild(parent, i);
-                if (child is T result)
-                    return result;
-
-                var childResult = FindVisualChild<T>(child);
-                if (childResult != null)
-                    return childResult;
-            }
-
-            return null;
         }
 
         /// <summary>
