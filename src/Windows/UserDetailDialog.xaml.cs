@@ -305,10 +305,10 @@ namespace QuestCastingTool.Windows
             {
                 ModernMessageBox.ShowError($"刷新失败:\n{ex.Message}", "错误", this);
                 
-                if (sender is Button refreshBtn2)
+                if (sender is Button refreshButton)
                 {
-                    refreshBtn2.IsEnabled = true;
-                    refreshBtn2.Content = "刷新信息";
+                    refreshButton.IsEnabled = true;
+                    refreshButton.Content = "刷新信息";
                 }
             }
         }
